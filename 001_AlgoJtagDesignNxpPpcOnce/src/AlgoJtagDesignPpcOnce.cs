@@ -5,7 +5,6 @@ using AlgoBase;
 using AlgoPhy;
 using AlgoJtagDesignNxpPpcOnce.Properties;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities;
 using ViperExceptions;
 
 using AlbeRo.Logger;

@@ -1,9 +1,5 @@
-using AlgoFoundation.Devices.SFlash;
-using AlgoBase.TargetDebug;
 
 using DataIO.Viper.DriverInterface;
-using DataIO.Viper.DriverInterface.Port;
-using DataIO.Viper.DriverInterface.Core;
 using DataIO.Logger;
 
 namespace AlgoNxpPpc
