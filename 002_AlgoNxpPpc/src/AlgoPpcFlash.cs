@@ -105,9 +105,10 @@ namespace AlgoNxpPpc
             {
                 _currentRegion = region;
 
-                // Offsets are relative to the region start and truncated to 32 bits; for example
-                // slice index 3 with 0x1000-byte slices gives 0x3000.
-                _startOffset = (uint)(startSliceIndex*region.SliceSizeBytes);
+                // The target address is the slice offset plus the region's memory map offset,
+                // truncated to 32 bits; for example slice index 3 with 0x1000-byte slices in a
+                // region at 0xFC0000 gives 0xFC3000.
+                _startOffset = (uint)(startSliceIndex*region.SliceSizeBytes) + (uint)region.MemoryMapOffset;
 
                 // load parameter buffer
                 PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.FlashRegisterBase, ref _inputPrmBuffer, 0);
@@ -186,8 +187,9 @@ namespace AlgoNxpPpc
         }
 
         /// <summary>
-        /// Verifies a range; in the standard method each slice is compared by DMA and the range is
-        /// then checked against the CRC in EndRange, otherwise only dummy DMA transfers run.
+        /// Verifies a range; in the standard method each slice is compared by DMA, in the CRC32
+        /// method only dummy DMA transfers run and the range is then checked against the CRC in
+        /// EndRange.
         /// </summary>
         [Serializable]
         public class AlgoPpcVerifyFlash : IConsumeDataV3
@@ -258,14 +260,14 @@ namespace AlgoNxpPpc
             {
                 _currentRegion = region;
 
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes) + (uint)region.MemoryMapOffset;
             }
 
             public void EndRange(int[] rangeCrc)
             {
-                // The CRC check runs only for the standard method, matching the branch in
-                // BeginWrite.
-                if (_parms.VerifyMethod == PpcAlgoVerifyMethod.Standard)
+                // The CRC check belongs to the CRC32 method; the standard method compared by DMA
+                // in BeginWrite.
+                if (_parms.VerifyMethod == PpcAlgoVerifyMethod.Crc32)
                 {
                     // Only the first CRC entry is used and is reinterpreted as unsigned; an empty
                     // array throws here.
@@ -383,7 +385,7 @@ namespace AlgoNxpPpc
 
                 _startOffset = (uint) (startSliceIndex*region.SliceSizeBytes);
 
-                // Unlike program and verify, reading uses an absolute address: the region's memory
+                // Like program and verify, reading uses an absolute address: the region's memory
                 // map offset is added to the relative offset, truncated to 32 bits, so an offset
                 // of 0x00800000 plus 0x3000 gives 0x00803000.
                 _readStartAddress = _startOffset + (uint)_currentRegion.MemoryMapOffset;

@@ -83,8 +83,7 @@ namespace AlgoNxpPpc
                     {
                         Array.Copy(slice.Data, loop, data, 0, SliceSize);
 
-                        // The address here is the region-relative _startOffset. MemoryMapOffset is
-                        // not added, unlike Read.
+                        // The address here is the absolute _startOffset, the one Read uses.
                         result = _fdCommand.WriteFlash(SsdConfigSelection, 0xAA, 0x0, (uint)(_startOffset + loop), (uint)SliceSize, data);
 
                         // Any non-zero status stops the whole write. Steps already programmed stay
@@ -115,7 +114,7 @@ namespace AlgoNxpPpc
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes) + (uint)region.MemoryMapOffset;
             }
 
             public void EndRange(int[] rangeCrc)
@@ -202,7 +201,7 @@ namespace AlgoNxpPpc
                 {
                     Array.Copy(slice.Data, loop, data, 0, SliceSize);
                             
-                    // Uses the region-relative address, the same one Program uses.
+                    // Uses the absolute address, the same one Program uses.
                     var result = _parms.AlgoJtagDesignPpcOnce.VerifyMemoryNoDma((uint) (_startOffset + loop), (uint) SliceSize, data);
                    
                     if (result != 0)
@@ -226,7 +225,7 @@ namespace AlgoNxpPpc
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes) + (uint)region.MemoryMapOffset;
             }
 
             public void EndRange(int[] rangeCrc)
@@ -341,8 +340,8 @@ namespace AlgoNxpPpc
             {
                 _currentRegion = region;
                 _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
-                // Read adds MemoryMapOffset to the relative offset, while Program and Verify do
-                // not. Example: offset 0xC00 with a map offset of 0x400000 reads from 0x400C00.
+                // Read adds MemoryMapOffset to the relative offset, as Program and Verify do.
+                // Example: offset 0xC00 with a map offset of 0x400000 reads from 0x400C00.
                 _readStartAddress = _startOffset + (uint)_currentRegion.MemoryMapOffset;
             }
 
