@@ -77,6 +77,9 @@ namespace AlgoNxpPpc.Tests
             Assert.Equal(data, readBack);
             Assert.Equal(data, _device.ReadBytes(RamAddress, 2500));
             Assert.Equal(0u, _once.VerifyMemoryNoDma(RamAddress, 2500, data));
+            var shorter = new byte[2498];
+            Assert.Equal(0u, _once.ReadMemoryNoDma(RamAddress, 2498, shorter));
+            Assert.Equal(data[..2498], shorter);
 
             data[2100] ^= 0xFF;
             Assert.Equal((uint)PpcStatusCode.STATUS_VERIFY_ERROR, _once.VerifyMemoryNoDma(RamAddress, 2500, data));
