@@ -99,6 +99,9 @@ namespace AlgoNxpPpc
 
                 PpcHelper.WriteDebugLine(
                     $"DUT {_parms.DutId}: Leaving EndWrite (Program) addr {_startOffset:X}, length {length:X}");
+
+                // The next slice of the range follows this one.
+                _startOffset += length;
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
@@ -200,6 +203,7 @@ namespace AlgoNxpPpc
             private IAlgoFpgaApi _fpgaApi;
             private IMemoryRegion _currentRegion;
             private uint _startOffset;
+            private uint _rangeStartOffset;
             
             private uint _inputDataLen;
             
@@ -218,8 +222,8 @@ namespace AlgoNxpPpc
 
             public void BeginWrite(IMultiSlice slice)
             {
-                // The length is kept in a field because EndWrite and EndRange reuse it; EndRange
-                // therefore sees only the last slice's length, not the whole range.
+                // The length is kept in a field because EndWrite reuses it; EndRange checks the
+                // whole range, from its start to the end of the last slice.
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
 
                 PpcHelper.WriteDebugLine(
@@ -254,6 +258,9 @@ namespace AlgoNxpPpc
                 
                 PpcHelper.WriteDebugLine(
                     $"DUT {_parms.DutId}: Leaving EndWrite (Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
+
+                // The next slice of the range follows this one.
+                _startOffset += _inputDataLen;
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
@@ -261,6 +268,7 @@ namespace AlgoNxpPpc
                 _currentRegion = region;
 
                 _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes) + (uint)region.MemoryMapOffset;
+                _rangeStartOffset = _startOffset;
             }
 
             public void EndRange(int[] rangeCrc)
@@ -271,7 +279,7 @@ namespace AlgoNxpPpc
                 {
                     // Only the first CRC entry is used and is reinterpreted as unsigned; an empty
                     // array throws here.
-                    uint ssdStatus = _fdCommand.CrcVerify(_startOffset, _inputDataLen, (uint) rangeCrc[0]);
+                    uint ssdStatus = _fdCommand.CrcVerify(_rangeStartOffset, _startOffset - _rangeStartOffset, (uint) rangeCrc[0]);
 
                     // Status here is a flash driver code, so it is named from SsdErrorCode rather
                     // than PpcStatusCode.
@@ -377,6 +385,9 @@ namespace AlgoNxpPpc
 
                 PpcHelper.WriteDebugLine(
                     $"DUT {_parms.DutId}: Leaving Read: addr {_readStartAddress:X}, length {length:X}");
+
+                // The next slice of the range follows this one.
+                _readStartAddress += length;
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)

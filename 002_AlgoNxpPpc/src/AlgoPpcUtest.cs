@@ -101,6 +101,8 @@ namespace AlgoNxpPpc
                     }
                 }
                 PpcHelper.WriteDebugLine($"DUT {_parms.DutId}: Leaving BeginWrite (Program UTEST): start addr {_startOffset:X}, length {len:X}");
+                // The next slice of the range follows this one.
+                _startOffset += len;
             }
 
             public void EndWrite(IMultiSlice slice)
@@ -212,6 +214,8 @@ namespace AlgoNxpPpc
                     }
                 }
                 PpcHelper.WriteDebugLine($"DUT {_parms.DutId}: Leaving BeginWrite (Verify UTEST): addr {_startOffset:X}, length {len:X}");
+                // The next slice of the range follows this one.
+                _startOffset += len;
             }
 
             public void EndWrite(IMultiSlice slice)
@@ -330,6 +334,8 @@ namespace AlgoNxpPpc
                     Array.Copy(data, 0, dataSlice.Data, loop, SliceSize);
                 }
                 PpcHelper.WriteDebugLine($"DUT {_parms.DutId}: Leaving Read: addr {_readStartAddress:X}, length {len:X}");
+                // The next slice of the range follows this one.
+                _readStartAddress += len;
             }
 
             #endregion

@@ -195,6 +195,22 @@ namespace AlgoNxpPpc.Tests
             Assert.Contains("range: 00401000-00401FFF", exception.Message);
         }
 
+        [Theory]
+        [InlineData("Code Flash")]
+        [InlineData("UTEST")]
+        public void ARangeInSeveralSlicesIsProgrammedReadAndVerified(string regionName)
+        {
+            var host = new TestHost();
+            host.Start();
+            byte[] data = TestHost.RandomData(host.Region(regionName).ByteLength, 4);
+            host.WriteInParts(regionName, "Program", data, 2);
+            Assert.Equal(data, host.Device.ReadBytes((uint)host.Region(regionName).MemoryMapOffset, (uint)data.Length));
+            Assert.Equal(data, host.ReadInParts(regionName, 2));
+            host.WriteInParts(regionName, "Verify", data, 2);
+            host.Parms.VerifyMethod = PpcAlgoVerifyMethod.Standard;
+            host.WriteInParts(regionName, "Verify", data, 2);
+        }
+
         #endregion
     }
 }

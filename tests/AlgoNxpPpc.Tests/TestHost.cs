@@ -1,4 +1,5 @@
 using System;
+using System.IO.Hashing;
 using System.Linq;
 using AlgoNxpPpc;
 using DataIO.Viper.DriverInterface.Driver;
@@ -53,6 +54,42 @@ namespace AlgoNxpPpc.Tests
         public byte[] Read(string regionName)
         {
             return Program.Read(Operation<IProduceDataV3>(regionName, "Read"), Region(regionName));
+        }
+
+        /// <summary>
+        /// One range of the whole region handed over as several multi-slices of slicesPerPart each.
+        /// </summary>
+        public void WriteInParts(string regionName, string operationName, byte[] data, int slicesPerPart)
+        {
+            IMemoryRegion region = Region(regionName);
+            var operation = Operation<IConsumeDataV3>(regionName, operationName);
+            int partLength = slicesPerPart * (int)region.SliceSizeBytes;
+            operation.BeginRange(region, 0);
+            for (int offset = 0; offset < data.Length; offset += partLength)
+            {
+                var slice = new MultiSlice(slicesPerPart, data[offset..(offset + partLength)]);
+                Device.DmaData = slice.Data;
+                operation.BeginWrite(slice);
+                operation.EndWrite(slice);
+            }
+            operation.EndRange(new[] { (int)Crc32.HashToUInt32(data) });
+        }
+
+        public byte[] ReadInParts(string regionName, int slicesPerPart)
+        {
+            IMemoryRegion region = Region(regionName);
+            var operation = Operation<IProduceDataV3>(regionName, "Read");
+            int partLength = slicesPerPart * (int)region.SliceSizeBytes;
+            var data = new byte[region.ByteLength];
+            operation.BeginRange(region, 0);
+            for (int offset = 0; offset < data.Length; offset += partLength)
+            {
+                var slice = new MultiSlice(slicesPerPart, new byte[partLength]);
+                operation.Read(slice);
+                slice.Data.CopyTo(data, offset);
+            }
+            operation.EndRange();
+            return data;
         }
 
         public static byte[] RandomData(long length, int seed)
