@@ -6,6 +6,7 @@ using AlgoNxpPpc;
 using AlgoNxpPpc.StmSpc58;
 using DataIO.Viper.DriverInterface.Driver;
 using Device;
+using NLog;
 using ViperExceptions;
 
 namespace Example
@@ -103,6 +104,7 @@ namespace Example
                 Console.WriteLine("usage: IMAGE [JOBBCEPROCESS [VERIFYMETHOD]]");
                 return 2;
             }
+            LogManager.Setup().LoadConfiguration(builder => builder.ForLogger().WriteToConsole("${message}"));
             byte[] image = File.ReadAllBytes(args[0]);
             PpcParms parms = CreateParms(args.Length > 1 ? int.Parse(args[1]) : 1,
                 args.Length > 2 ? Enum.Parse<PpcAlgoVerifyMethod>(args[2]) : PpcAlgoVerifyMethod.Crc32);

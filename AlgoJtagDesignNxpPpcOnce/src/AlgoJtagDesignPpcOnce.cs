@@ -7,7 +7,7 @@ using AlgoJtagDesignNxpPpcOnce.Properties;
 using AlgoFoundation;
 using ViperExceptions;
 
-using AlbeRo.Logger;
+using NLog;
 
 namespace AlgoJtagDesignNxpPpcOnce
 {
@@ -21,7 +21,7 @@ namespace AlgoJtagDesignNxpPpcOnce
     {
         #region Type defines
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// The MicroBlaze register bank. Contains MB commands

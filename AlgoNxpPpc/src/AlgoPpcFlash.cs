@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using AlgoFoundation;
 using AlgoPhy;
-using DataIO.Logger;
+using NLog;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
@@ -39,7 +39,7 @@ namespace AlgoNxpPpc
         [Serializable]
         public class AlgoPpcWriteFlash : IConsumeDataV3
         {
-            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+            protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
             private PpcParms _parms;
             private IAlgoFpgaApi _fpgaApi;
@@ -197,7 +197,7 @@ namespace AlgoNxpPpc
         [Serializable]
         public class AlgoPpcVerifyFlash : IConsumeDataV3
         {
-            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+            protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
             private PpcParms _parms;
             private IAlgoFpgaApi _fpgaApi;
@@ -344,7 +344,7 @@ namespace AlgoNxpPpc
         [Serializable]
         public class AlgoPpcReadFlash : IProduceDataV3
         {
-            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+            protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
             private PpcParms _parms;
             private IAlgoFpgaApi _fpgaApi;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoBase;
 using AlgoFoundation;
-using DataIO.Logger;
+using NLog;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
@@ -16,7 +16,7 @@ namespace AlgoNxpPpc
         private IAlgoFpgaApi _fpgaApi;
         private PpcParms _parms;
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public AlgoPpcInitializeOperation(IAlgoFpgaApi fpgaApi, PpcParms parameter)
         {

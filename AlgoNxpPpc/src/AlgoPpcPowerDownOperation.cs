@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Threading;
-using DataIO.Logger;
+using NLog;
 using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoPhy;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Threading;
-using DataIO.Logger;
+using NLog;
 using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoPhy;
@@ -16,7 +16,7 @@ namespace AlgoNxpPpc
         public float VddVoltage { get; set; }
         public float VioVoltage { get; set; }
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         
         public AlgoPpcPowerUpOperation(IAlgoFpgaApi fpgaApi, PpcParms parameter)
         {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoBase;
-using DataIO.Logger;
+using NLog;
 using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoPhy;
@@ -15,7 +15,7 @@ namespace AlgoNxpPpc
 
         private readonly IAlgoFpgaApi _fpgaApi;
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public AlgoPpcSetupMicroBlaze(IAlgoFpgaApi fpgaApi, PpcParms parms)
         {

@@ -5,7 +5,7 @@ using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverBase.Driver;
 
 using AlgoPhy;
-using DataIO.Logger;
+using NLog;
 
 namespace AlgoNxpPpc
 {
@@ -40,7 +40,7 @@ namespace AlgoNxpPpc
 
             private readonly AlgoPpcFdCommand _fdCommand;
 
-            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+            protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
             public long SliceSize { get; set; }
             
@@ -180,7 +180,7 @@ namespace AlgoNxpPpc
             private IMemoryRegion _currentRegion;
             private uint _startOffset;
 
-            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+            protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
             public long SliceSize { get; set; }
             
@@ -293,7 +293,7 @@ namespace AlgoNxpPpc
             private uint _readStartAddress;
             private IMemoryRegion _currentRegion;
 
-            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+            protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
             
             public long SliceSize { get; set; }
 

@@ -1,14 +1,14 @@
 using System;
 using System.Text;
 using AlgoFoundation;
-using DataIO.Logger;
+using NLog;
 using ViperExceptions;
 
 namespace AlgoNxpPpc
 {
     public class PpcHelper
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Both debug writers are no-ops, so their arguments are built but never logged.

@@ -1,6 +1,6 @@
 
 using DataIO.Viper.DriverInterface;
-using DataIO.Logger;
+using NLog;
 
 namespace AlgoNxpPpc
 {

@@ -6,7 +6,7 @@ using AlgoFoundation;
 using AlgoPhy;
 using DataIO.Viper.DriverBase;
 using DataIO.Viper.DriverInterface.Driver;
-using Logger = DataIO.Logger.DAIOLogger;
+using NLog;
 
 #pragma warning disable 649
 
@@ -20,7 +20,7 @@ namespace AlgoNxpPpc.StmSpc58
     {
         #region "Attributes"
 
-        protected static readonly Logger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private PpcParms _parms;
         private bool _enabled = true;
         private IAlgoFpgaApi _fpgaApi;
