@@ -219,8 +219,7 @@ namespace AlgoJtagDesignNxpPpcOnce
         public uint MbWaitDma()
         {
             // This polls for up to 10000 reads and logs the error registers if it times out.
-            var retVal = MbGetStatusWord(10000, true
-                );
+            var retVal = MbGetStatusWord(TIMEOUT_DMA_OPERATION, true);
             // Check for runtime error.
             if (retVal == 0)
             {
@@ -267,7 +266,7 @@ namespace AlgoJtagDesignNxpPpcOnce
             }
 
             // Write 15 == 0x0F to command register for "Handshake #2"
-            _api.MBWriteMemory(15, MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(MbCommands.GET_DEBUG_LOG, MbRegister.MB_COMMAND_WORD);
 
             // Check handshake #2 - Wait for cmd to 15 execution.
             pollCnt = 10;
@@ -314,12 +313,12 @@ namespace AlgoJtagDesignNxpPpcOnce
             _api.MBWriteMemory(initDelay, MbRegister.MB_PARAM_C);
 
             // Write 17 == 0x11 to command register for initialization
-            _api.MBWriteMemory(17, MbRegister.MB_COMMAND_WORD);
+            _api.MBWriteMemory(MbCommands.INITIALIZE, MbRegister.MB_COMMAND_WORD);
 
             // The short sleep gives initialization a head start before polling for up to about
             // 1000 ms.
             Thread.Sleep(10);
-            retVal = MbGetStatusWord(1000, true);
+            retVal = MbGetStatusWord(TIMEOUT_1_SEC, true);
             // Check for JtagId.
             if (retVal == 0)
             {

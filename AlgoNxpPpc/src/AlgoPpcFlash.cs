@@ -56,7 +56,7 @@ namespace AlgoNxpPpc
                 _fpgaApi = api;
                 SliceSize = pageSize;
                 SsdConfigSelection = ssdConfigSelection;
-                _inputPrmBuffer = new byte[128];
+                _inputPrmBuffer = new byte[FdConst.ParamBufferSize];
             }
 
             public void BeginWrite(IMultiSlice slice)
@@ -114,19 +114,19 @@ namespace AlgoNxpPpc
                 _startOffset = (uint)(startSliceIndex*region.SliceSizeBytes) + (uint)region.MemoryMapOffset;
 
                 // load parameter buffer
-                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.FlashRegisterBase, ref _inputPrmBuffer, 0);
-                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.MainArrayBase, ref _inputPrmBuffer, 4);
-                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.ConfigArrayBase, ref _inputPrmBuffer, 8);
+                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.FlashRegisterBase, ref _inputPrmBuffer, FdConst.FlashRegBaseOffset);
+                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.MainArrayBase, ref _inputPrmBuffer, FdConst.MainArrayBaseOffset);
+                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.ConfigArrayBase, ref _inputPrmBuffer, FdConst.ConfigArrayBaseOffset);
                 // Parameter buffer layout is big-endian words: register base at 0, main array base
                 // at 4, config array base at 8, page size at 12; the buffer is always 128 bytes,
                 // so any new offset must stay below 125.
-                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.PageSize, ref _inputPrmBuffer, 12);
-                // These two constants are written at fixed offsets 16 and 32; bytes 20 to 31 and
-                // 36 to 39 are left as allocated, so they stay zero unless a later change writes
-                // there.
-                PpcHelper.ByteArrayFromUintBigEndian(0x6660, ref _inputPrmBuffer, 16);
-                PpcHelper.ByteArrayFromUintBigEndian(0xAA, ref _inputPrmBuffer, 32);
-                PpcHelper.ByteArrayFromUintBigEndian(_parms.FlashDriver.DataBufferAddress, ref _inputPrmBuffer, 40);
+                PpcHelper.ByteArrayFromUintBigEndian(SsdConfigSelection.PageSize, ref _inputPrmBuffer, FdConst.PageSizeOffset);
+                // The program mode and the all-sectors block type are written at offsets 16 and 32;
+                // bytes 20 to 31 and 36 to 39 are left as allocated, so they stay zero unless a
+                // later change writes there.
+                PpcHelper.ByteArrayFromUintBigEndian(FdConst.ProgramMode, ref _inputPrmBuffer, FdConst.CommandWordOffset);
+                PpcHelper.ByteArrayFromUintBigEndian(PpcConst.SELECT_ALL_SECTORS, ref _inputPrmBuffer, FdConst.BlockTypeOffset);
+                PpcHelper.ByteArrayFromUintBigEndian(_parms.FlashDriver.DataBufferAddress, ref _inputPrmBuffer, FdConst.RamBufferAddressOffset);
 
                 // The whole 128-byte buffer is sent, not just the filled words, so stale bytes
                 // from an earlier range would also reach the device if the layout shrank.

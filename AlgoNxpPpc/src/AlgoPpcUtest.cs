@@ -84,7 +84,7 @@ namespace AlgoNxpPpc
                         Array.Copy(slice.Data, loop, data, 0, SliceSize);
 
                         // The address here is the absolute _startOffset, the one Read uses.
-                        result = _fdCommand.WriteFlash(SsdConfigSelection, 0xAA, 0x0, (uint)(_startOffset + loop), (uint)SliceSize, data);
+                        result = _fdCommand.WriteFlash(SsdConfigSelection, PpcConst.SELECT_ALL_SECTORS, 0x0, (uint)(_startOffset + loop), (uint)SliceSize, data);
 
                         // Any non-zero status stops the whole write. Steps already programmed stay
                         // programmed.

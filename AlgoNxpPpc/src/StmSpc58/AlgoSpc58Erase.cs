@@ -68,9 +68,9 @@ namespace AlgoNxpPpc.StmSpc58
 
         public void Run()
         {
-            // Parts whose upper MIDR1 half equals 0x5841 are treated as the other family; every
-            // other value takes the extra UOPS and HSA reads and the recovery path.
-            bool bIsSpc58x = ((_parms.Midr1.Value >> 16) != 0x5841);
+            // Parts whose upper MIDR1 half is the SPC582B part number are treated as the other
+            // family; every other value takes the extra UOPS and HSA reads and the recovery path.
+            bool bIsSpc58x = ((_parms.Midr1.Value >> 16) != Spc58Const.MIDR1_PARTNUM_SPC582B);
             uint value = 0;
             uint hsaReg = 0;
 
@@ -78,26 +78,26 @@ namespace AlgoNxpPpc.StmSpc58
             string logString = $"DUT {_parms.DutId}: SSCM-> ";
             // The SSCM reads are diagnostic only and go into one log line, but any failed read
             // aborts the operation before the flash is touched.
-            stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, 0xF7FF8000);
+            stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, Spc58Const.SSCM_STATUS_AND_MEMCFG_ADDRESS);
             if (stat != 0) { throw new ViperExceptions.ViperException(ErrorCodes.VoltageRailError, $"DUT {_parms.DutId}: Failed to read SSCM_STAT register. Error code {Enum.GetName(typeof(PpcStatusCode), stat)} (0x{stat:X}).");}
             logString += $"STAT=0x{value:X8}";
             
-            stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, 0xF7FF8028);
+            stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, Spc58Const.SSCM_PSA_ADDRESS);
             if (stat != 0) { throw new ViperExceptions.ViperException(ErrorCodes.VoltageRailError, $"DUT {_parms.DutId}: Failed to read PSA register. Error code {Enum.GetName(typeof(PpcStatusCode), stat)} (0x{stat:X}).");}
             logString += $", PSA=0x{value:X8}";
             
-            stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, 0xF7FF8034);
+            stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, Spc58Const.SSCM_LCSTAT_ADDRESS);
             if (stat != 0) { throw new ViperExceptions.ViperException(ErrorCodes.VoltageRailError, $"DUT {_parms.DutId}: Failed to read LCSTAT register. Error code {Enum.GetName(typeof(PpcStatusCode), stat)} (0x{stat:X}).");}
             logString += $", LCSTAT=0x{value:X8}";
             
             if (bIsSpc58x)
             {
-                stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, 0xF7FF8020);
+                stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, Spc58Const.SSCM_UOPS_ADDRESS);
                 if (stat != 0) { throw new ViperExceptions.ViperException(ErrorCodes.VoltageRailError, $"DUT {_parms.DutId}: Failed to read SSCM_UOPS register. Error code {Enum.GetName(typeof(PpcStatusCode), stat)} (0x{stat:X}).");}
                 logString += $", UOPS=0x{value:X8}";
                
                 
-                stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, 0xF7FF8030);
+                stat = _parms.AlgoJtagDesignPpcOnce.ReadMem32(ref value, Spc58Const.SSCM_HSA_ADDRESS);
                 if (stat != 0) { throw new ViperExceptions.ViperException(ErrorCodes.VoltageRailError, $"DUT {_parms.DutId}: Failed to read HSA register. Error code {Enum.GetName(typeof(PpcStatusCode), stat)} (0x{stat:X}).");}
                 logString += $", HSA=0x{value:X8}";
                 // Only the HSA value is kept, because it decides whether a recovery erase is
