@@ -148,12 +148,12 @@ namespace AlgoJtagDesignNxpPpcOnce
         public uint MbGetStatusWord(long timeoutMs = 100, bool logOn = false)
         {
             // The result starts as non-zero, so it still reads as busy if the loop never sees a 0.
-            uint retVal = 1;    /// 1 == busy
-            int logInterval = 1;
+            uint retVal = 1;    // 1 == busy
+            int pollInterval = 1;
             // The number of reads is timeoutMs + 1. The default 100 gives 101 reads with a sleep
             // of at least 1 ms between them, so the real wait is at least timeoutMs and often
             // longer.
-            long cnt = timeoutMs / logInterval + 1;
+            long cnt = timeoutMs / pollInterval + 1;
             for (int i = 0; i < cnt; i++)
             {
                 retVal = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
@@ -163,7 +163,7 @@ namespace AlgoJtagDesignNxpPpcOnce
                 }
                 else
                 {
-                    Thread.Sleep(logInterval);
+                    Thread.Sleep(pollInterval);
                 }
             }
 
@@ -190,9 +190,9 @@ namespace AlgoJtagDesignNxpPpcOnce
         {
             // This waits until the helper clears the command word to 0, which shows it has picked
             // up the command. It uses the same timing as MbGetStatusWord.
-            uint retVal = 1;    /// 1 == busy
-            int logInterval = 1;
-            long cnt = timeoutMs / logInterval + 1;
+            uint retVal = 1;    // 1 == busy
+            int pollInterval = 1;
+            long cnt = timeoutMs / pollInterval + 1;
             for (int i = 0; i < cnt; i++)
             {
                 retVal = _api.MBReadMemory(MbRegister.MB_COMMAND_WORD);
@@ -202,7 +202,7 @@ namespace AlgoJtagDesignNxpPpcOnce
                 }
                 else
                 {
-                    Thread.Sleep(logInterval);
+                    Thread.Sleep(pollInterval);
                 }
             }
 
@@ -241,9 +241,9 @@ namespace AlgoJtagDesignNxpPpcOnce
 
         public void HandshakeWithMbCodeAtStartup()
         {
-                        // The handshake has two steps: wait for HS_CODE1, send command 0x0F, wait
-                        // for HS_CODE2, then clear the command word.
-                        uint retVal = 0;
+            // The handshake has two steps: wait for HS_CODE1, send command 0x0F, wait
+            // for HS_CODE2, then clear the command word.
+            uint retVal = 0;
 
             // Check handshake #1 - Wait for byte code to start
             retVal = _api.MBReadMemory(MbRegister.MB_DATA);

@@ -56,7 +56,7 @@ namespace AlgoNxpPpc
             PpcHelper.ByteArrayFromUintBigEndian(length, ref prmBuffer, FdConst.AreaLengthOffset);
             PpcHelper.ByteArrayFromUintBigEndian(checksum, ref prmBuffer, FdConst.VerifyChecksumOffset);
             PpcHelper.ByteArrayFromUintBigEndian(blockType, ref prmBuffer, FdConst.BlockTypeOffset);
-            PpcHelper.ByteArrayFromUintBigEndian(selectedBlock, ref prmBuffer, FdConst.SelectedBLockOffset);
+            PpcHelper.ByteArrayFromUintBigEndian(selectedBlock, ref prmBuffer, FdConst.SelectedBlockOffset);
             PpcHelper.ByteArrayFromUintBigEndian(flashDriver.DataBufferAddress, ref prmBuffer, FdConst.RamBufferAddressOffset);
 
             uint status = _parms.AlgoJtagDesignPpcOnce.LoadMemoryNoDma(flashDriver.InputParamStartAddress, (uint)prmBuffer.Length, prmBuffer);

@@ -34,7 +34,7 @@ namespace AlgoNxpPpc
         public const int AreaLengthOffset = 24;
         public const int VerifyChecksumOffset = 28;
         public const int BlockTypeOffset = 32;
-        public const int SelectedBLockOffset = 36;
+        public const int SelectedBlockOffset = 36;
 
         /// <summary>
         /// Fills the gap between MainArrayBaseOffset and PageSizeOffset, so it must stay at 8.

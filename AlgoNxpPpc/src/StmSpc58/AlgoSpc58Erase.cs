@@ -104,7 +104,7 @@ namespace AlgoNxpPpc.StmSpc58
                 // needed; the other registers are only logged.
                 hsaReg = value;
             }
-            Logger.Info(logString, new object[0]);
+            Logger.Info(logString);
             if (bIsSpc58x)
             {
                 // A nonzero HSA triggers a full erase of every SSD configuration, followed by a
@@ -142,7 +142,7 @@ namespace AlgoNxpPpc.StmSpc58
             if (_parms.JobBceProcess == 1)
             {
                 PpcHelper.WriteDebugLine($"Erase timeout: {_parms.EraseTimeout}");
-                Logger.Info($"DUT {_parms.DutId}: Erasing... ", new object[0]);
+                Logger.Info($"DUT {_parms.DutId}: Erasing... ");
                 foreach (SsdConfig c in _parms.SsdConfigurations)
                 {
                     stat = _fdCommand.EraseAllSectors(c, this._parms.EraseTimeout);
@@ -156,7 +156,7 @@ namespace AlgoNxpPpc.StmSpc58
             //DCF_CAL_ERASED_FLASH_READ
             else if (_parms.JobBceProcess == 2)
             {
-                Logger.Info($"DUT {_parms.DutId}: Blank check... ", new object[0]);
+                Logger.Info($"DUT {_parms.DutId}: Blank check... ");
 
                 foreach (IMemoryRegion region in this._memoryRegionsForBlankCheck)
                 {
