@@ -490,14 +490,14 @@ namespace AlgoJtagDesignNxpPpcOnce
                 {
                     // Each buffer word is unpacked low byte first. For example, 0x44332211 becomes
                     // the bytes 11 22 33 44; bytes past the chunk's end are not stored.
-                    uint vInitialRead = _api.MBReadMemory(MB_DATA_BUFFER_START_ADDRESS + i);
-                    data[currPos + i] = (byte)(vInitialRead & 0xFF);
+                    uint bufferWord = _api.MBReadMemory(MB_DATA_BUFFER_START_ADDRESS + i);
+                    data[currPos + i] = (byte)(bufferWord & 0xFF);
                     if (i + 1 < transferSize)
-                        data[currPos + i + 1] = (byte)((vInitialRead & 0xFF00) >> 8);
+                        data[currPos + i + 1] = (byte)((bufferWord & 0xFF00) >> 8);
                     if (i + 2 < transferSize)
-                        data[currPos + i + 2] = (byte)((vInitialRead & 0xFF0000) >> 16);
+                        data[currPos + i + 2] = (byte)((bufferWord & 0xFF0000) >> 16);
                     if (i + 3 < transferSize)
-                        data[currPos + i + 3] = (byte)((vInitialRead & 0xFF000000) >> 24);
+                        data[currPos + i + 3] = (byte)((bufferWord & 0xFF000000) >> 24);
                 }
 
                 currPos += transferSize;
